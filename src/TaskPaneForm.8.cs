@@ -1,0 +1,50 @@
+using System;
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+using System.Windows.Automation;
+using Microsoft.Win32;
+using Microsoft.CSharp.RuntimeBinder;
+
+namespace XPExplorerTaskPane
+{
+    internal sealed partial class TaskPaneForm : Form
+    {
+        private sealed partial class t
+        {
+            public void OnRenameTimerTick(object sender, EventArgs args)
+            {
+                try
+                {
+                    // Counted before any lookup, so failed or throwing ticks also use up a try.
+                    attempts++;
+                    dynamic window = fs.FindOwningExplorerWindow();
+                    if (window == null) return;
+
+                    dynamic document = window.Document;
+                    dynamic item = document.Folder.ParseName(pendingName);
+                    // The item may not be listed yet, so keep polling until the try limit is
+                    // reached.
+                    if (item == null && attempts < GroupLeft) return;
+
+                    // Stop on success or on the last try, so the item is selected only once.
+                    renameTimer.Stop();
+                    renameTimer.Dispose();
+                    if (item == null) return;
+
+                    IntPtr hwnd = new IntPtr(Convert.ToInt64(window.HWND));
+                    SetForegroundWindow(hwnd);
+                    document.SelectItem(item, 31);
+                }
+                catch
+                {
+                    // Errors on earlier ticks are ignored and the timer keeps running.
+                    if (!(attempts < GroupLeft))
+                    {
+                        renameTimer.Stop();
+                        renameTimer.Dispose();
+                    }
+                }
+            }
+        }
+    }
+}
