@@ -51,7 +51,7 @@ namespace XPExplorerTaskPane
                         // Every Tick asks for the item list again, because the list read before
                         // the refresh may not contain the new folder yet.
                         int count = Convert.ToInt32(current.Document.Folder.Items().Count);
-                        for (int index = 1; index <= count; index++)
+                        for (int index = 0; index < count; index++)
                         {
                             dynamic item = current.Document.Folder.Items().Item(index);
                             // The folder is found by the name chosen above. The match ignores

@@ -186,7 +186,7 @@ namespace XPExplorerTaskPane
                 var action = HitTest(e.Location);
                 // Hit-test codes from 100 upward mark section headers, and subtracting 100 gives
                 // the index into expanded.
-                if (action >= 100 && action <= 103)
+                if (action >= 100 && action <= 104)
                 {
                     var section = action - 100;
                     expanded[section] = !expanded[section];

@@ -9,7 +9,7 @@ namespace XPExplorerTaskPane
 {
     internal sealed partial class TaskPaneForm : Form
     {
-        private sealed partial class t
+        private sealed partial class RenameState
         {
             public void OnRenameTimerTick(object sender, EventArgs args)
             {
@@ -17,7 +17,7 @@ namespace XPExplorerTaskPane
                 {
                     // Counted before any lookup, so failed or throwing ticks also use up a try.
                     attempts++;
-                    dynamic window = fs.FindOwningExplorerWindow();
+                    dynamic window = owner.FindOwningExplorerWindow();
                     if (window == null) return;
 
                     dynamic document = window.Document;

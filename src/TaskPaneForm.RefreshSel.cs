@@ -20,7 +20,7 @@ namespace XPExplorerTaskPane
             try
             {
                 stage = "shell.Windows";
-                dynamic shellWindows = shellApplication.Windows();
+                dynamic shellWindows = ((dynamic)shellApplication).Windows();
 
                 stage = "target handle";
                 IntPtr targetHandle = GetOwningExplorerHandle();
