@@ -17,4 +17,8 @@ cp -r "$OUT/Art" "$OUT/tests/"
 PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: //')"
 # A home of their own keeps the tests' registry, settings and trash apart from the user's.
 HOME="$(mktemp -d)" PATH="$PWD/stubs/bin:$PATH" MONO_IOMAP=all \
-    mono "$PACKAGES/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$OUT/tests/XPExplorerTaskPane.Tests.dll" -noshadow -parallel none
+    mono "$PACKAGES/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$OUT/tests/XPExplorerTaskPane.Tests.dll" -noshadow -parallel none \
+    | tee "$OUT/tests/results.txt" || status=$?
+# The summary again as a plain "N passed, N failed" line.
+awk '/Total:/ { gsub(",", ""); print $3 - $5 - $7 - $9 " passed, " $5 + $7 " failed" }' "$OUT/tests/results.txt"
+exit "${status:-0}"

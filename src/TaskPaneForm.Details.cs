@@ -25,7 +25,8 @@ namespace XPExplorerTaskPane
         private void ApplyExplorerItem(string path, bool itemSelected)
         {
             string trimmed = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            bool isRoot = IsDriveRootPath(path);
+            // A Unix root trims to nothing.
+            bool isRoot = IsDriveRootPath(path) || trimmed.Length == 0;
             string name = isRoot ? path : Path.GetFileName(trimmed);
             bool isFolder = Directory.Exists(path);
             string[] lines;
