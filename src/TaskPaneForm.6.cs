@@ -61,6 +61,7 @@ namespace XPExplorerTaskPane
 
                             current.Document.SelectItem(item, 15);
                             current.Document.InvokeVerb("rename");
+                            timer.Stop();
                             break;
                         }
                     }

@@ -66,7 +66,7 @@ namespace ShellStandIn
 
         public void SelectItem(ShellItem item, int flags)
         {
-            StandInFile.Update(hwnd, record => record.Selected = new List<string> { item.Name });
+            StandInFile.Update(hwnd, record => record.Selected = new List<string> { item.Path.StartsWith("::", StringComparison.Ordinal) ? item.Path : item.Name });
             // SVSI_EDIT is both low bits.
             if ((flags & 3) == 3) Console.WriteLine("Shell stand-in: renaming began for " + item.Path);
         }

@@ -106,6 +106,17 @@ namespace System.Windows.Automation
 
         public AutomationElementInformation Current { get { return new AutomationElementInformation(this); } }
 
+        // Two elements are equal when they stand for the same part of the same window.
+        public static bool operator ==(AutomationElement left, AutomationElement right)
+        {
+            if (ReferenceEquals(left, null) || ReferenceEquals(right, null)) return ReferenceEquals(left, right);
+            return left.kind == right.kind && left.hwnd == right.hwnd && left.itemPath == right.itemPath;
+        }
+
+        public static bool operator !=(AutomationElement left, AutomationElement right) { return !(left == right); }
+        public override bool Equals(object obj) { return this == obj as AutomationElement; }
+        public override int GetHashCode() { return hwnd; }
+
         private ShellWindow Window
         {
             get
