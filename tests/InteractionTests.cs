@@ -64,7 +64,7 @@ namespace XPExplorerTaskPane.Tests
         {
             string music = Path.Combine(Pane.Home, "Music");
             Directory.CreateDirectory(music);
-            Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\XP Explorer Task Pane").SetValue("SoulseekPath", "");
+            Pane.Setting("SoulseekPath", "");
             using (Pane pane = new Pane(music))
             {
                 pane.Refresh();
@@ -79,7 +79,7 @@ namespace XPExplorerTaskPane.Tests
                 string soulseek = Path.Combine(Pane.Temp("bin"), "soulseek");
                 File.WriteAllText(soulseek, "#!/bin/sh\ntouch '" + marker + "'\n");
                 System.Diagnostics.Process.Start("chmod", "+x " + soulseek).WaitForExit();
-                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\XP Explorer Task Pane").SetValue("SoulseekPath", soulseek);
+                Pane.Setting("SoulseekPath", soulseek);
                 pane.Explorer(music);
                 pane.Click(pane.Row(4, 34 + 20 + 5));
                 Assert.True(Pane.WaitFor(() => File.Exists(marker)));

@@ -60,6 +60,11 @@ namespace XPExplorerTaskPane.Tests
             File.WriteAllText(StandIn, Hwnd + "\t" + folder + "\t" + selected + "\t" + search + "\t" + (searchFocused ? "1" : "0") + "\n");
         }
 
+        internal static void Setting(string name, string value)
+        {
+            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\XP Explorer Task Pane")) key.SetValue(name, value);
+        }
+
         internal string[] ExplorerFields { get { return File.ReadAllText(StandIn).TrimEnd('\n').Split('\t'); } }
 
         internal void Answer(Func<Form, DialogResult> handler) { answer = handler; }
