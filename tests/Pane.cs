@@ -137,7 +137,7 @@ namespace XPExplorerTaskPane.Tests
         public void Dispose()
         {
             dialogWatch.Stop();
-            Form.Close();
+            if (!Form.IsDisposed) Form.Close();
             Form.Dispose();
             Environment.SetEnvironmentVariable("SHELL_STANDIN", null);
         }
