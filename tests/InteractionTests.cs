@@ -81,6 +81,7 @@ namespace XPExplorerTaskPane.Tests
                 System.Diagnostics.Process.Start("chmod", "+x " + soulseek).WaitForExit();
                 Pane.Setting("SoulseekPath", soulseek);
                 pane.Explorer(music);
+                pane.Refresh();
                 pane.Click(pane.Row(4, 34 + 20 + 5));
                 Assert.True(Pane.WaitFor(() => File.Exists(marker)));
 

@@ -88,7 +88,7 @@ namespace XPExplorerTaskPane.Tests
         internal void Refresh()
         {
             Call("RefreshExplorerSelection", this, EventArgs.Empty);
-            Wait(250);
+            WaitFor(() => !Get<Timer>("layoutAnimationTimer").Enabled);
         }
 
         internal static void Wait(int milliseconds)
