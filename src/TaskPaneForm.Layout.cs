@@ -116,9 +116,14 @@ namespace XPExplorerTaskPane
         private int RowsBottom(string[] labels, float? publishRow)
         {
             int bottom = 34;
-            for (int i = 0; i < labels.Length; i++)
-                bottom += i == 3 && publishRow.HasValue ? (int)Math.Round(publishRow.Value) : MeasuredLinkRowHeight(labels[i], 20);
+            for (int i = 0; i < labels.Length; i++) bottom += LinkRowHeight(labels, i, publishRow);
             return bottom;
+        }
+
+        // Row 3 of the selected item's tasks takes the publish row's own height, as HitTest does.
+        private int LinkRowHeight(string[] labels, int row, float? publishRow)
+        {
+            return row == 3 && publishRow.HasValue ? (int)Math.Round(publishRow.Value) : MeasuredLinkRowHeight(labels[row], 20);
         }
 
         private float TargetPublishRowHeight()

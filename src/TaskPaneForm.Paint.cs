@@ -75,8 +75,8 @@ namespace XPExplorerTaskPane
         private void DrawSectionBody(Graphics g, int section, int top, int height)
         {
             int left = GroupLeft;
-            if (section == 0 && ShowingMyComputer) DrawLinkRows(g, top, height, SystemTaskLabels(), 300, false);
-            else if (section == 0 && !string.IsNullOrEmpty(selectedPath)) DrawLinkRows(g, top, height, CurrentTaskLabels(), 200, true);
+            if (section == 0 && ShowingMyComputer) DrawLinkRows(g, top, height, SystemTaskLabels(), 300, null);
+            else if (section == 0 && !string.IsNullOrEmpty(selectedPath)) DrawLinkRows(g, top, height, CurrentTaskLabels(), 200, publishRowHeight);
             else if (section == 0)
             {
                 string[] tasks = FolderTaskLabels();
@@ -113,16 +113,16 @@ namespace XPExplorerTaskPane
                     lineTop += size.Height + (i == 0 ? 6 : 2);
                 }
             }
-            else if (section == 3) DrawLinkRows(g, top, height, PictureTaskLabels(), 400, false);
-            else DrawLinkRows(g, top, height, MusicTaskLabels(), 500, false);
+            else if (section == 3) DrawLinkRows(g, top, height, PictureTaskLabels(), 400, null);
+            else DrawLinkRows(g, top, height, MusicTaskLabels(), 500, null);
         }
 
-        private void DrawLinkRows(Graphics g, int top, int height, string[] labels, int firstAction, bool publishRow)
+        private void DrawLinkRows(Graphics g, int top, int height, string[] labels, int firstAction, float? publishRow)
         {
             int rowTop = 34;
             for (int i = 0; i < labels.Length; i++)
             {
-                int rowHeight = publishRow && i == 3 ? (int)Math.Round(publishRowHeight) : MeasuredLinkRowHeight(labels[i], 20);
+                int rowHeight = LinkRowHeight(labels, i, publishRow);
                 if (rowTop + 18 > height) break;
                 DrawIcon(g, sourcePanels[0], new Rectangle(8, 34, 17, 18), new Point(GroupLeft + 10, top + rowTop));
                 DrawLink(g, labels[i], new Rectangle(GroupLeft + 36, top + rowTop + 3, GroupWidth - 44, rowHeight - 4), firstAction + i);

@@ -74,6 +74,11 @@ namespace XPExplorerTaskPane.Tests
             return FormType.GetMethod(name, Members).Invoke(Form, args);
         }
 
+        internal static object CallStatic(string name, params object[] args)
+        {
+            return FormType.GetMethod(name, Members).Invoke(null, args);
+        }
+
         internal T Get<T>(string name)
         {
             FieldInfo field = FormType.GetField(name, Members);

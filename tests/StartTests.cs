@@ -50,13 +50,12 @@ namespace XPExplorerTaskPane.Tests
         [Fact]
         public void ModesFollowTheFolderUnderHome()
         {
-            Func<string, object[], object> rule = (name, args) => Pane.FormType.GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
-            object folder = rule("DetectTaskMode", new object[] { Pane.Home, "x" });
-            object computer = rule("DetectTaskMode", new object[] { "::{20D04FE0-3AEA-1069-A2D8-08002B30309D}", "" });
+            object folder = Pane.CallStatic("DetectTaskMode", Pane.Home, "x");
+            object computer = Pane.CallStatic("DetectTaskMode", "::{20D04FE0-3AEA-1069-A2D8-08002B30309D}", "");
             Assert.Equal("Folder", folder.ToString());
             Assert.Equal("MyComputer", computer.ToString());
-            Assert.Equal("MyComputer", rule("DetectTaskMode", new object[] { "", "This PC" }).ToString());
-            Func<string, string, object, string> places = (path, name, mode) => rule("DetectOtherPlacesMode", new[] { path, name, mode }).ToString();
+            Assert.Equal("MyComputer", Pane.CallStatic("DetectTaskMode", "", "This PC").ToString());
+            Func<string, string, object, string> places = (path, name, mode) => Pane.CallStatic("DetectOtherPlacesMode", path, name, mode).ToString();
             Assert.Equal("MyComputer", places("", "", computer));
             Assert.Equal("MyDocuments", places(Pane.Home + "/", "", folder));
             Assert.Equal("Desktop", places(Path.Combine(Pane.Home, "Desktop"), "", folder));
@@ -64,29 +63,28 @@ namespace XPExplorerTaskPane.Tests
             Assert.Equal("Default", places(Pane.Temp("Desktop"), "Desktop", folder));
             Assert.Equal("Music", places(Path.Combine(Pane.Home, "Music"), "", folder));
             Assert.Equal("Pictures", places(Path.Combine(Pane.Home, "Pictures"), "", folder));
-            Assert.True((bool)rule("IsPicturesPath", new object[] { Path.Combine(Pane.Home, "Pictures", "2024") }));
-            Assert.False((bool)rule("IsPicturesPath", new object[] { Path.Combine(Pane.Home, "Pictures2") }));
-            Assert.True((bool)rule("IsMusicPath", new object[] { Path.Combine(Pane.Home, "Music", "Album") }));
-            Assert.False((bool)rule("IsMusicPath", new object[] { Path.Combine(Pane.Home, "Music Backup") }));
-            Assert.False((bool)rule("IsMusicPath", new object[] { "::{1CF1260C-4DD0-4EBB-811F-33C572699FDE}" }));
+            Assert.True((bool)Pane.CallStatic("IsPicturesPath", Path.Combine(Pane.Home, "Pictures", "2024")));
+            Assert.False((bool)Pane.CallStatic("IsPicturesPath", Path.Combine(Pane.Home, "Pictures2")));
+            Assert.True((bool)Pane.CallStatic("IsMusicPath", Path.Combine(Pane.Home, "Music", "Album")));
+            Assert.False((bool)Pane.CallStatic("IsMusicPath", Path.Combine(Pane.Home, "Music Backup")));
+            Assert.False((bool)Pane.CallStatic("IsMusicPath", "::{1CF1260C-4DD0-4EBB-811F-33C572699FDE}"));
         }
 
         [Fact]
         public void SettingsComeFromTheRegistryOrTheRoutesBackup()
         {
-            Func<string, object[], object> store = (name, args) => Pane.FormType.GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
-            store("WriteTextSetting", new object[] { "MyWebsite", "example.org/a=b" });
-            store("WriteTextSetting", new object[] { "MyEmail", "me@example.org" });
-            Assert.Equal("example.org/a=b", store("ReadTextSetting", new object[] { "MyWebsite" }));
+            Pane.CallStatic("WriteTextSetting", "MyWebsite", "example.org/a=b");
+            Pane.CallStatic("WriteTextSetting", "MyEmail", "me@example.org");
+            Assert.Equal("example.org/a=b", Pane.CallStatic("ReadTextSetting", "MyWebsite"));
             // A value gone from the registry is read from routes.dat.
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\XP Explorer Task Pane")) key.DeleteValue("MyWebsite");
-            Assert.Equal("example.org/a=b", store("ReadTextSetting", new object[] { "MyWebsite" }));
+            Assert.Equal("example.org/a=b", Pane.CallStatic("ReadTextSetting", "MyWebsite"));
             Assert.Contains("MyEmail=bWVAZXhhbXBsZS5vcmc=", File.ReadAllLines(Path.Combine(Pane.Home, ".local/share/XP Explorer Task Pane/routes.dat")));
-            store("WriteSetting", new object[] { "AutoShow", false });
-            Assert.False((bool)store("ReadSetting", new object[] { "AutoShow", true }));
+            Pane.CallStatic("WriteSetting", "AutoShow", false);
+            Assert.False((bool)Pane.CallStatic("ReadSetting", "AutoShow", true));
             // A value that is not a number falls back.
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\XP Explorer Task Pane")) key.SetValue("AutoShow", "yes");
-            Assert.True((bool)store("ReadSetting", new object[] { "AutoShow", true }));
+            Pane.Setting("AutoShow", "yes");
+            Assert.True((bool)Pane.CallStatic("ReadSetting", "AutoShow", true));
         }
     }
 }
