@@ -115,7 +115,7 @@ namespace XPExplorerTaskPane
                 else if (section == 0)
                 {
                     if (sectionY >= 34 && sectionY <= 55) return 0;
-                    if (sectionY >= 56 && sectionY <= 87) return 1;
+                    if (sectionY >= 56 && sectionY <= 85) return 1;
                     if (sectionY >= 86 && sectionY <= 108) return 2;
                 }
                 else if (section == 1)

@@ -18,12 +18,12 @@ namespace XPExplorerTaskPane
                     // Counted before any lookup, so failed or throwing ticks also use up a try.
                     attempts++;
                     dynamic window = owner.FindOwningExplorerWindow();
-                    if (window == null) return;
+                    if (window == null && attempts < GroupLeft) return;
 
-                    dynamic document = window.Document;
-                    dynamic item = document.Folder.ParseName(pendingName);
-                    // The item may not be listed yet, so keep polling until the try limit is
-                    // reached.
+                    dynamic document = window != null ? window.Document : null;
+                    dynamic item = document != null ? document.Folder.ParseName(pendingName) : null;
+                    // The window may not be found or the item not listed yet, so keep polling
+                    // until the try limit is reached.
                     if (item == null && attempts < GroupLeft) return;
 
                     // Stop on success or on the last try, so the item is selected only once.

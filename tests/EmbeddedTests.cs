@@ -69,8 +69,10 @@ namespace XPExplorerTaskPane.Tests
                 {
                     pane.Click(pane.Row(0, 40));
                     Pane.WaitFor(() => pane.ExplorerFields[2] == "New folder (2)");
+                    // Past the retry timer's five ticks: the rename, once begun, is not begun again.
+                    Pane.Wait(700);
                 });
-                Assert.Contains("renaming began for " + Path.Combine(folder, "New folder (2)"), output);
+                Assert.Single(output.Split('\n'), line => line.Contains("renaming began for " + Path.Combine(folder, "New folder (2)")));
                 Assert.Equal(new[] { "New folder", "New folder (2)" }, Directory.GetDirectories(folder).Select(Path.GetFileName).OrderBy(name => name));
 
                 // Without a saved website the pane says so and opens its settings.
