@@ -21,7 +21,7 @@ namespace XPExplorerTaskPane
                     if (window == null && attempts < GroupLeft) return;
 
                     dynamic document = window != null ? window.Document : null;
-                    dynamic item = document != null ? document.Folder.ParseName(pendingName) : null;
+                    dynamic item = window != null ? document.Folder.ParseName(pendingName) : null;
                     // The window may not be found or the item not listed yet, so keep polling
                     // until the try limit is reached.
                     if (item == null && attempts < GroupLeft) return;
