@@ -130,7 +130,7 @@ namespace XPExplorerTaskPane
         private DialogResult ShowDeleteConfirmation(string kind)
         {
             using (var confirm = new Form())
-            using (var questionIcon = LoadCurrentRecycleBinIcon())
+            using (var recycleBinIcon = LoadCurrentRecycleBinIcon())
             {
                 confirm.Text = "Confirm " + (selectedIsFolder ? "Folder" : "File") + " Delete";
                 confirm.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -144,7 +144,7 @@ namespace XPExplorerTaskPane
                 var icon = new PictureBox();
                 icon.SetBounds(20, 23, 40, 40);
                 icon.SizeMode = PictureBoxSizeMode.CenterImage;
-                icon.Image = questionIcon.ToBitmap();
+                icon.Image = recycleBinIcon.ToBitmap();
 
                 var message = new Label();
                 message.AutoSize = false;
@@ -320,7 +320,7 @@ namespace XPExplorerTaskPane
             public TaskPaneForm owner;
             public bool InspectChildWindow(IntPtr child, IntPtr data)
             {
-                if (!IsWindowVisible(child) || !String.Equals(TaskPaneWindowClass(child), "Edit", StringComparison.Ordinal))
+                if (!IsWindowVisible(child) || !String.Equals(WindowClassName(child), "Edit", StringComparison.Ordinal))
                     return true;
                 TaskPaneNativeRect rect;
                 if (!GetWindowRect(child, out rect))

@@ -47,18 +47,18 @@ namespace XPExplorerTaskPane
                     string folderName = Convert.ToString((dynamic)folder.Name);
                     ExplorerTaskMode detectedTaskMode = DetectTaskMode(folderPath, folderName);
                     OtherPlacesMode detectedOtherPlacesMode = DetectOtherPlacesMode(folderPath, folderName, detectedTaskMode);
-                    bool flag = IsPicturesPath(folderPath);
+                    bool picturesFolder = IsPicturesPath(folderPath);
                     // Pictures wins over music, so at most one of the two flags is true.
-                    bool flag2 = !flag && IsMusicPath(folderPath);
+                    bool musicFolder = !picturesFolder && IsMusicPath(folderPath);
                     currentExplorerFolderPath = folderPath ?? string.Empty;
                     // The layout animation starts only when a mode or flag actually changed, not
                     // on every refresh.
-                    if (this.taskMode != detectedTaskMode || this.otherPlacesMode != detectedOtherPlacesMode || this.showingPictureTasks != flag || this.showingMusicTasks != flag2)
+                    if (this.taskMode != detectedTaskMode || this.otherPlacesMode != detectedOtherPlacesMode || this.showingPictureTasks != picturesFolder || this.showingMusicTasks != musicFolder)
                     {
                         this.taskMode = detectedTaskMode;
                         this.otherPlacesMode = detectedOtherPlacesMode;
-                        this.showingPictureTasks = flag;
-                        this.showingMusicTasks = flag2;
+                        this.showingPictureTasks = picturesFolder;
+                        this.showingMusicTasks = musicFolder;
                         StartLayoutAnimation(false);
                     }
 

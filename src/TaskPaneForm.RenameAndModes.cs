@@ -88,7 +88,7 @@ namespace XPExplorerTaskPane
             }
         }
 
-        private static string TaskPaneWindowClass(IntPtr hwnd)
+        private static string WindowClassName(IntPtr hwnd)
         {
             // A class name longer than the buffer is cut short, so only short names such as Edit
             // compare reliably.
@@ -117,7 +117,7 @@ namespace XPExplorerTaskPane
             {
                 // Returning true keeps the enumeration going; only windows of class Edit are
                 // candidates.
-                if (!string.Equals(TaskPaneWindowClass(child), "Edit", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(WindowClassName(child), "Edit", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

@@ -11,6 +11,8 @@ namespace XPExplorerTaskPane
     {
         private sealed partial class RenameState
         {
+            private const int TryLimit = 12;
+
             public void OnRenameTimerTick(object sender, EventArgs args)
             {
                 try
@@ -18,13 +20,13 @@ namespace XPExplorerTaskPane
                     // Counted before any lookup, so failed or throwing ticks also use up a try.
                     attempts++;
                     dynamic window = owner.FindOwningExplorerWindow();
-                    if (window == null && attempts < GroupLeft) return;
+                    if (window == null && attempts < TryLimit) return;
 
                     dynamic document = window != null ? window.Document : null;
                     dynamic item = window != null ? document.Folder.ParseName(pendingName) : null;
                     // The window may not be found or the item not listed yet, so keep polling
                     // until the try limit is reached.
-                    if (item == null && attempts < GroupLeft) return;
+                    if (item == null && attempts < TryLimit) return;
 
                     // Stop on success or on the last try, so the item is selected only once.
                     renameTimer.Stop();
@@ -38,7 +40,7 @@ namespace XPExplorerTaskPane
                 catch
                 {
                     // Errors on earlier ticks are ignored and the timer keeps running.
-                    if (!(attempts < GroupLeft))
+                    if (!(attempts < TryLimit))
                     {
                         renameTimer.Stop();
                         renameTimer.Dispose();

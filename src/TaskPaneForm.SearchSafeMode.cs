@@ -90,13 +90,13 @@ namespace XPExplorerTaskPane
 
                 if (section == 0 && ShowingMyComputer)
                 {
-                    string[] ordinaryTasks = SystemTaskLabels();
-                    int ordinaryTop = 34;
-                    for (int i = 0; i < ordinaryTasks.Length; i++)
+                    string[] systemTasks = SystemTaskLabels();
+                    int systemTop = 34;
+                    for (int i = 0; i < systemTasks.Length; i++)
                     {
-                        int rowH = MeasuredLinkRowHeight(ordinaryTasks[i], 20);
-                        if (sectionY >= ordinaryTop && sectionY < ordinaryTop + rowH) return 300 + i;
-                        ordinaryTop += rowH;
+                        int rowH = MeasuredLinkRowHeight(systemTasks[i], 20);
+                        if (sectionY >= systemTop && sectionY < systemTop + rowH) return 300 + i;
+                        systemTop += rowH;
                     }
                 }
                 else if (section == 0 && !string.IsNullOrEmpty(selectedPath))
