@@ -14,37 +14,30 @@ namespace XPExplorerTaskPane
         {
             // Skips all shell automation while search safe mode is set.
             if (searchSafeMode) return;
-            // Stage names where the handler got to; every exception is swallowed below, so a
-            // failure leaves the pane showing its previous state.
-            string stage = "start";
+            // Every exception is swallowed below, so a failure leaves the pane showing its previous
+            // state.
             try
             {
-                stage = "shell.Windows";
                 dynamic shellWindows = ((dynamic)shellApplication).Windows();
 
-                stage = "target handle";
                 IntPtr targetHandle = GetOwningExplorerHandle();
                 for (int i = 0; i < shellWindows.Count; i++)
                 {
-                    stage = "window item " + i;
                     dynamic window = shellWindows.Item(i);
                     if (window == null) continue;
 
-                    stage = "window HWND";
                     IntPtr windowHandle = new IntPtr(Convert.ToInt64(window.HWND));
                     // Only the browser window that owns this pane is read; other shell windows are
                     // skipped.
                     if (windowHandle != targetHandle) continue;
-                    stage = "window FullName";
-                    string fullName = Convert.ToString((dynamic)window.FullName);
+                    string fullName = Convert.ToString(window.FullName);
                     if (!fullName.EndsWith("explorer.exe", StringComparison.OrdinalIgnoreCase)) continue;
 
-                    stage = "window Document";
                     dynamic document = window.Document;
                     if (document == null) continue;
                     dynamic folder = document.Folder.Self;
-                    string folderPath = Convert.ToString((dynamic)folder.Path);
-                    string folderName = Convert.ToString((dynamic)folder.Name);
+                    string folderPath = Convert.ToString(folder.Path);
+                    string folderName = Convert.ToString(folder.Name);
                     ExplorerTaskMode detectedTaskMode = DetectTaskMode(folderPath, folderName);
                     OtherPlacesMode detectedOtherPlacesMode = DetectOtherPlacesMode(folderPath, folderName, detectedTaskMode);
                     bool picturesFolder = IsPicturesPath(folderPath);
@@ -62,7 +55,6 @@ namespace XPExplorerTaskPane
                         StartLayoutAnimation(false);
                     }
 
-                    stage = "SelectedItems";
                     dynamic selected = document.SelectedItems();
                     // With no selection collection the window is skipped without updating the
                     // details.
@@ -78,10 +70,9 @@ namespace XPExplorerTaskPane
                         shellItem = document.Folder.Self;
                     }
 
-                    stage = itemSelected ? "selected path" : "folder path";
-                    string shellPath = Convert.ToString((dynamic)shellItem.Path);
-                    string shellName = Convert.ToString((dynamic)shellItem.Name);
-                    string label = itemSelected ? Convert.ToString((dynamic)shellItem.Type) : "System Folder";
+                    string shellPath = Convert.ToString(shellItem.Path);
+                    string shellName = Convert.ToString(shellItem.Name);
+                    string label = itemSelected ? Convert.ToString(shellItem.Type) : "System Folder";
                     // Paths that are empty or start with "::" name virtual shell items, so they
                     // are shown by name instead of by file path.
                     if (IsRecycleBinShellItem(shellPath, shellName)) ApplyVirtualExplorerItem("Recycle Bin", label, itemSelected);
