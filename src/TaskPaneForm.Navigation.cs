@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Automation;
 using System.Windows.Forms;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.Drawing;
 
 namespace XPExplorerTaskPane

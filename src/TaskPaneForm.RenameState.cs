@@ -1,9 +1,5 @@
 using System;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using System.Windows.Automation;
-using Microsoft.Win32;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace XPExplorerTaskPane
 {

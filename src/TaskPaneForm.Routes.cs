@@ -1,11 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.Runtime.ExceptionServices;
-using System.Security;
-using System.Security.Cryptography;
-using System.Windows.Automation;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace XPExplorerTaskPane
 {

@@ -1,11 +1,8 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.Threading;
 using System.Windows.Automation;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace XPExplorerTaskPane
 {

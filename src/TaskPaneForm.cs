@@ -1,10 +1,8 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using XPExplorerTaskPane;
 
 namespace XPExplorerTaskPane {
 sealed partial class TaskPaneForm : Form {
